@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Windows;
+using AutoUpdaterDotNET;
+
+namespace Solnevex
+{
+        public partial class App : Application
+        {
+            protected override async void OnStartup(StartupEventArgs e)
+            {
+                base.OnStartup(e);
+
+                AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+                DispatcherUnhandledException += App_DispatcherUnhandledException;
+
+                AutoUpdater.CheckForUpdateEvent += AutoUpdaterOnCheckForUpdateEvent;
+                AutoUpdater.Start("https://updates.example/PTT-Soundboard.xml");
+
+                var licenseService = new LicenseService();
+                bool valid = false;
+
+                // Validate online when not activated locally yet, or periodic re-validation is due
+                if (!licenseService.IsActivated || licenseService.NeedsValidation())
+                {
+                    valid = (await licenseService.ValidateAsync()).Success;
+                }
+                else
+                {
+                    valid = true;
+                }
+
+                if (!valid)
+                {
+                    var licenseWindow = new LicenseWindow(licenseService);
+                    if (licenseWindow.ShowDialog() != true || !licenseWindow.IsActivated)
+                    {
+                        Shutdown();
+                        return;
+                    }
+                }
+
+                new MainWindow(licenseService).Show();
+            }
+            private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
+            {
+                var exception = e.ExceptionObject as Exception;
+
+                string message = exception?.ToString() ?? e.ExceptionObject.ToString();
+
+                File.AppendAllText(
+                    "crash.log",
+                    $"[{DateTime.Now}] {message}\n\n"
+                );
+            }
+
+            private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+            {
+                string message = $"INNER: {e.Exception.InnerException}\n\nTRACE: {e.Exception.InnerException?.StackTrace}";
+
+                System.IO.File.WriteAllText("crash.log", message);
+
+                System.Windows.MessageBox.Show(
+                    $"{e.Exception.Message}\n\n{e.Exception.InnerException}",
+                    "Solnevex Crash"
+                );
+
+                e.Handled = true;
+            }
+
+            private void AutoUpdaterOnCheckForUpdateEvent(UpdateInfoEventArgs args)
+            {
+                if (args.Error == null)
+                {
+                    if (args.IsUpdateAvailable)
+                    {
+                        AutoUpdater.ShowRemindLaterButton = false;
+                        AutoUpdater.Synchronous = true;
+
+                        System.Windows.MessageBox.Show(
+                            "A new version of Solnevex is available. Solnevex will now update and restart.",
+                            "Solnevex Update",
+                            System.Windows.MessageBoxButton.OK);
+
+                        AutoUpdater.DownloadUpdate(args);
+                    }
+                }
+            }
+        }
+}
