@@ -12,7 +12,5 @@ namespace Solnevex
             {
                 Timeout = TimeSpan.FromSeconds(15)
             };
-
-            public LicenseData? CurrentLicense => _current;
         }
 }

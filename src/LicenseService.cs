@@ -28,7 +28,7 @@ public sealed class LicenseData
     public string Email { get; set; } = "";
 }
 
-public sealed class LicenseService
+public sealed partial class LicenseService
 {
     private const int ProductId = 0;
     private const string BaseUrl = "https://api.freemius.com/v1/products/PRODUCT_ID";

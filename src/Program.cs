@@ -7,40 +7,15 @@ namespace Solnevex
 {
         public partial class App : Application
         {
-            protected override async void OnStartup(StartupEventArgs e)
+            protected override void OnStartup(StartupEventArgs e)
             {
-                base.OnStartup(e);
-
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
                 DispatcherUnhandledException += App_DispatcherUnhandledException;
 
                 AutoUpdater.CheckForUpdateEvent += AutoUpdaterOnCheckForUpdateEvent;
-                AutoUpdater.Start("https://updates.example/PTT-Soundboard.xml");
 
-                var licenseService = new LicenseService();
-                bool valid = false;
-
-                // Validate online when not activated locally yet, or periodic re-validation is due
-                if (!licenseService.IsActivated || licenseService.NeedsValidation())
-                {
-                    valid = (await licenseService.ValidateAsync()).Success;
-                }
-                else
-                {
-                    valid = true;
-                }
-
-                if (!valid)
-                {
-                    var licenseWindow = new LicenseWindow(licenseService);
-                    if (licenseWindow.ShowDialog() != true || !licenseWindow.IsActivated)
-                    {
-                        Shutdown();
-                        return;
-                    }
-                }
-
-                new MainWindow(licenseService).Show();
+                // Raises Startup: Application_Startup runs the licence gate, starts the update check and opens MainWindow.
+                base.OnStartup(e);
             }
             private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
             {

@@ -1,21 +1,21 @@
-using System.Collections.Concurrent;
-using System.Collections.Generic;
+#nullable enable
 
 namespace Solnevex.Remote
 {
-        public sealed class SlotState
-        {
-            public int Index { get; set; }
-            public string Label { get; set; } = "";
-            public string? ColorHex { get; set; }
-            public bool HasClip { get; set; }
-        }
-
-        public sealed class SoundboardState
-        {
-            public int? RecordingSlot { get; set; }
-            public int? PlayingSlot { get; set; }
-            public double? PlayingDurationMs { get; set; }
-            public List<SlotState> Slots { get; set; } = new();
-        }
+    /// <summary>
+    /// Contract through which a remote controller drives the soundboard's recording, playback and
+    /// slot management.
+    /// </summary>
+    public interface IRemoteCommandHandler
+    {
+        void RemoteBeginRecording(int slotIndex);
+        void RemoteEndRecording();
+        void RemotePlaySlot(int slotIndex);
+        void RemoteStopPlayback();
+        /// <summary>
+        /// Returns a bool so the caller learns whether the slot was deleted.
+        /// </summary>
+        bool RemoteDeleteSlot(int slotIndex);
+        SoundboardState GetCurrentState();
+    }
 }

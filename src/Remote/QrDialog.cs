@@ -13,7 +13,6 @@ namespace Solnevex.Remote
     {
         public QrDialog(RemoteServer server)
         {
-            InitializeComponent();
             Width = 520;
             Height = 620;
             ResizeMode = ResizeMode.NoResize;
