@@ -17,7 +17,6 @@ public sealed class UpdateInfoEventArgs : EventArgs
 {
     public Exception? Error { get; init; }
     public bool IsUpdateAvailable { get; init; }
-    public Version? CurrentVersion { get; init; }
     public string? DownloadURL { get; init; }
 }
 
@@ -46,7 +45,6 @@ public static class AutoUpdater
             var running = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
             args = new()
             {
-                CurrentVersion = version,
                 DownloadURL = item.Element("url")!.Value.Trim(),
                 IsUpdateAvailable = version > running
             };
