@@ -240,7 +240,7 @@ namespace Solnevex.Remote
                     command = null;
                 }
                 if (command == null)
-                    return Protocol.Serialize(new ErrorMessage { Message = "Message is not a valid JSON command." });
+                    return Error("Message is not a valid JSON command.");
 
                 MessageReceived?.Invoke(client, command.Type, json);
                 return _dispatcher.Invoke(() => Execute(command));
@@ -268,17 +268,20 @@ namespace Solnevex.Remote
                         break;
                     case "delete" when slot != null:
                         if (!_handler.RemoteDeleteSlot(slot.Value))
-                            return Protocol.Serialize(new ErrorMessage { Message = $"Slot {slot} has no clip to delete.", Command = command.Type });
+                            return Error($"Slot {slot} has no clip to delete.", command.Type);
                         break;
                     case "getState":
                         return Protocol.Serialize(_handler.GetCurrentState());
                     case "startRecording" or "play" or "delete":
-                        return Protocol.Serialize(new ErrorMessage { Message = "This command needs a slot.", Command = command.Type });
+                        return Error("This command needs a slot.", command.Type);
                     default:
-                        return Protocol.Serialize(new ErrorMessage { Message = $"Unknown command '{command.Type}'.", Command = command.Type });
+                        return Error($"Unknown command '{command.Type}'.", command.Type);
                 }
                 return Protocol.Serialize(new AckMessage { Command = command.Type, Slot = slot });
             }
+
+            private static string Error(string message, string command = "") =>
+                Protocol.Serialize(new ErrorMessage { Message = message, Command = command });
 
             private sealed class WebSocketClient : IRemoteClient
             {
