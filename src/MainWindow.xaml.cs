@@ -338,6 +338,7 @@ namespace Solnevex
             }
             catch (Exception)
             {
+                _remoteServer = null;
                 SetStatus("Ready. (Remote server unavailable)");
             }
         }
