@@ -31,9 +31,9 @@ namespace Solnevex
 
             private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
             {
-                string message = $"INNER: {e.Exception.InnerException}\n\nTRACE: {e.Exception.InnerException?.StackTrace}";
+                string message = $"[{DateTime.Now}] {e.Exception}\n\n";
 
-                System.IO.File.WriteAllText("crash.log", message);
+                System.IO.File.AppendAllText("crash.log", message);
 
                 System.Windows.MessageBox.Show(
                     $"{e.Exception.Message}\n\n{e.Exception.InnerException}",
@@ -57,7 +57,8 @@ namespace Solnevex
                             "Solnevex Update",
                             System.Windows.MessageBoxButton.OK);
 
-                        AutoUpdater.DownloadUpdate(args);
+                        if (AutoUpdater.DownloadUpdate(args))
+                            Shutdown();
                     }
                 }
             }
