@@ -509,6 +509,8 @@ namespace Solnevex
                 }
                 catch { }
 
+                // Remember the currently selected device
+                string previousName = (MonitorOutputCombo.SelectedItem as DeviceItem)?.FriendlyName?.Trim() ?? "";
                 MonitorOutputCombo.ItemsSource = mon;
                 MonitorOutputCombo.DisplayMemberPath = "Display";
 
@@ -559,9 +561,6 @@ namespace Solnevex
                 // --- restore saved MONITOR selection by ID (preferred) or name ---
                 string savedName = _settings.MonitorOutputFriendlyName?.Trim() ?? "";
                 string savedId = _settings.MonitorOutputDeviceId?.Trim() ?? "";
-
-                // Remember the currently selected device
-                string previousName = (MonitorOutputCombo.SelectedItem as DeviceItem)?.FriendlyName?.Trim() ?? "";
 
                 DeviceItem? foundMonitor = null;
 
@@ -1195,7 +1194,8 @@ namespace Solnevex
 
                 _pressedStillDown = true;
 
-                _recordingSlotIndex = idx;
+                if (_slotCapture == null)
+                    _recordingSlotIndex = idx;
 
                 // Hold timer starts recording if they keep holding for a threshold
                 _holdTimer?.Stop();
@@ -1398,11 +1398,12 @@ namespace Solnevex
 
         private void ForceCloseRecording()
         {
-            try { _slotWriter?.Dispose(); } catch { }
-            _slotWriter = null;
-
+            // Disposing the capture waits for its thread, so no buffer is written while the writer closes.
             try { _slotCapture?.Dispose(); } catch { }
             _slotCapture = null;
+
+            try { _slotWriter?.Dispose(); } catch { }
+            _slotWriter = null;
         }
 
         // -------------------------
@@ -1417,7 +1418,7 @@ namespace Solnevex
                     return false;
 
                 // stop previews/playback first
-                _deleteArmed = false;
+                DisarmTrash();
                 UpdateAllSlotVisuals();
                 StopPlayback();
 
@@ -1697,7 +1698,8 @@ namespace Solnevex
                     return;
 
                 _hotkeyPressedDown = true;
-                _recordingSlotIndex = idx;
+                if (_slotCapture == null)
+                    _recordingSlotIndex = idx;
 
                 // Hold timer starts recording if they keep holding for a threshold
                 _hotkeyHoldTimer?.Stop();
