@@ -1,5 +1,5 @@
 // Stand-in for the AutoUpdater.NET library (namespace AutoUpdaterDotNET), which NuGet does not serve here.
-// Only what App.xaml.cs and Program.cs call: it fetches the update XML, compares its version with the
+// Only what App.xaml.cs and App.Startup.cs call: it fetches the update XML, compares its version with the
 // running assembly's and raises CheckForUpdateEvent; DownloadUpdate fetches the installer and starts it.
 // It shows no dialogs of its own; the app's CheckForUpdateEvent handler does the prompting.
 using System;
