@@ -1512,14 +1512,13 @@ namespace Solnevex
                 StartPlaybackProgressTimer();
 
                 // When monitor playback ends (clip finished), reset the playing state.
-                int capturedSlot = idx;
                 _monitorPlayer.PlaybackStopped += (s, e) =>
                 {
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
                         try
                         {
-                            if (_currentlyPlayingSlot != capturedSlot) return;
+                            if (_currentlyPlayingSlot != idx) return;
 
                             StopPlaybackProgressTimer();
                             _isPlaying = false;

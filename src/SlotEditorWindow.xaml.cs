@@ -331,7 +331,7 @@ public partial class SlotEditorWindow : Window
 
     private Button MakeSmallButton(string text)
     {
-        var btn = new Button
+        return new Button
         {
             Content = text,
             Foreground = new SolidColorBrush(ColorFromHex("#E8EAF0")),
@@ -343,7 +343,6 @@ public partial class SlotEditorWindow : Window
             Margin = new Thickness(4, 0, 0, 0),
             Cursor = Cursors.Hand,
         };
-        return btn;
     }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
